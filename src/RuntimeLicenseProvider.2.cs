@@ -24,7 +24,7 @@ namespace Licensing
 			segment4Match = false;
 			segment0Match = false;
 			segment5Match = false;
-			string expected = BuildHardwareSignature(state.CheckSegment1, state.CheckSegment2, state.CheckSegment3, state.CheckSegment4, state.CheckSegment0, state.CheckSegment5, true);
+			string expected = BuildMachineCode(state.CheckSegment1, state.CheckSegment2, state.CheckSegment3, state.CheckSegment4, state.CheckSegment0, state.CheckSegment5, true);
 			// The expected signature is six 4-character segments at offsets 0, 5, 10, 15, 20 and
 			// 25 with one separator between each, so 6 × 4 + 5 = 29. Any other length rejects the
 			// licence. MachineCode must also be at least 29 characters, or Substring throws.
@@ -109,7 +109,7 @@ namespace Licensing
 						}
 						if (state.AllowedMismatches - error < 0)
 						{
-							expected = GetMachineFallbackKey();
+							expected = GetMachineKey();
 							// A whole-code match with the machine fallback key clears all errors,
 							// except when that key equals the string table entry checked here.
 							if (state.MachineCode == expected && expected != Resources2.StringTable.GetString(5194))

@@ -12,7 +12,7 @@ using Resources2;
 
 namespace Licensing {
 	internal partial class RuntimeLicenseProvider : LicenseProvider {
-		internal static String BuildMachineCode(Boolean useId1, Boolean useId2, Boolean useId3, Boolean useId4, Boolean useBaseId, Boolean useId5, Boolean checkSignature) {
+		private static String BuildMachineCode(Boolean useId1, Boolean useId2, Boolean useId3, Boolean useId4, Boolean useBaseId, Boolean useId5, Boolean checkSignature, Func<String> identifier2, Func<String> identifier4) {
 			String code;
 			Byte[] baseHash, hash1, filler1, hash2, filler2, hash3, filler3, hash4, filler4, hash5, filler5;
 			Boolean lockTaken = false;
@@ -25,14 +25,14 @@ namespace Licensing {
 				}
 				code = "";
 				if (useBaseId) {
-					baseHash = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(GetBaseIdentifier()));
+					baseHash = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(GetProcessorId()));
 					code = baseHash[3].ToString(StringTable.GetString(6690));
 					code += baseHash[11].ToString(StringTable.GetString(6690)) + StringTable.GetString(5024);
 				} else {
 					code = StringTable.GetString(6698);
 				}
 				if (useId1) {
-					hash1 = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(GetIdentifier1()));
+					hash1 = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(GetBaseboardInfo()));
 					code += hash1[3].ToString(StringTable.GetString(6690));
 					code += hash1[11].ToString(StringTable.GetString(6690)) + StringTable.GetString(5024);
 				} else {
@@ -41,7 +41,7 @@ namespace Licensing {
 					code += filler1[7].ToString(StringTable.GetString(6690)) + StringTable.GetString(5024);
 				}
 				if (useId2) {
-					hash2 = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(GetIdentifier2()));
+					hash2 = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(identifier2()));
 					code += hash2[3].ToString(StringTable.GetString(6690));
 					code += hash2[11].ToString(StringTable.GetString(6690)) + StringTable.GetString(5024);
 				} else {
@@ -50,7 +50,7 @@ namespace Licensing {
 					code += filler2[7].ToString(StringTable.GetString(6690)) + StringTable.GetString(5024);
 				}
 				if (useId3) {
-					hash3 = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(GetIdentifier3()));
+					hash3 = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(GetBiosSerial()));
 					code += hash3[3].ToString(StringTable.GetString(6690));
 					code += hash3[11].ToString(StringTable.GetString(6690)) + StringTable.GetString(5024);
 				} else {
@@ -59,7 +59,7 @@ namespace Licensing {
 					code += filler3[14].ToString(StringTable.GetString(6690)) + StringTable.GetString(5024);
 				}
 				if (useId4) {
-					hash4 = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(GetIdentifier4()));
+					hash4 = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(identifier4()));
 					code += hash4[3].ToString(StringTable.GetString(6690));
 					code += hash4[11].ToString(StringTable.GetString(6690)) + StringTable.GetString(5024);
 				} else {
@@ -68,7 +68,7 @@ namespace Licensing {
 					code += filler4[9].ToString(StringTable.GetString(6690)) + StringTable.GetString(5024);
 				}
 				if (useId5) {
-					hash5 = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(GetIdentifier5()));
+					hash5 = StringTable.ComputeHash(System.Text.Encoding.Unicode.GetBytes(GetCachedWmiValue()));
 					code += hash5[3].ToString(StringTable.GetString(6690));
 					code += hash5[11].ToString(StringTable.GetString(6690));
 				} else {

@@ -148,7 +148,7 @@ namespace Licensing
 			// Each fallback source is tried only when the one before it throws; an empty string
 			// returned without an exception is kept as is. A stored licenseHash of 29 or more
 			// characters skips the hardware lookup entirely.
-			LicenseEdition = TransformKey(LicenseEdition);
+			LicenseEdition = EncryptText(LicenseEdition);
 			// The loop below reads the first 16 bytes, so the transformed key must be at least 8
 			// UTF-16 characters long or indexing throws. Nothing here catches that.
 			byte[] bytes = Encoding.Unicode.GetBytes(LicenseEdition);

@@ -290,10 +290,15 @@ namespace Licensing
 				val.RunWorkerAsync(new object[4] { context, type, instance, allowExceptions });
 				return new RuntimeLicense(this, "");
 			}
-			License result = ValidateLicense(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
-			isLicensing = false;
-			LicenseServices.LicenseService.CompleteCheck();
-			return result;
+			try
+			{
+				return ValidateLicense(context, type, instance, allowExceptions, false, false, false, "", "", null, false, false, false);
+			}
+			finally
+			{
+				isLicensing = false;
+				LicenseServices.LicenseService.CompleteCheck();
+			}
 		}
 
 		internal static void EnsureInitialized()

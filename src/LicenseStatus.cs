@@ -1,0 +1,16 @@
+using System;
+
+namespace Licensing
+{
+	internal static class ConnectionStatus
+	{
+		internal enum LicenseStatus
+		{
+			Evaluation,
+			Licensed,
+			EvaluationExpired,
+			Deactivated,
+			ServerValidationFailed
+		}
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace Licensing
+{
+	public static class StorageKinds
+	{
+		public enum StorageLocation
+		{
+			HDD,
+			ExternalAssembly
+		}
+	}
+}
