@@ -74,7 +74,12 @@ namespace Licensing
 		//---------------------------------------------------------------------------------------------
 		internal static void ShowMessage(string text)
 		{
-			MessageBox.Show(text);
+			// A box asked for on a timer thread is shown on the thread that owns the host's window.
+			Form owner = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
+			if (owner != null && owner.InvokeRequired)
+				owner.Invoke(new Action(() => MessageBox.Show(text)));
+			else
+				MessageBox.Show(text);
 		}
 		//---------------------------------------------------------------------------------------------
 		internal static bool CompareBytes(byte[] first, byte[] second, int firstOffset, int secondOffset, int count)
