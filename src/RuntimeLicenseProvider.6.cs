@@ -110,9 +110,7 @@ namespace Licensing
 			ConnectionStatus.LicenseStatus status = LicenseService.GetInstance().GetStatus();
 			if (status == ConnectionStatus.LicenseStatus.EvaluationExpired || status == ConnectionStatus.LicenseStatus.Deactivated)
 				reason = state.ExpiryMessage;
-			else if (status == ConnectionStatus.LicenseStatus.ServerValidationFailed)
-				reason = state.ViolationMessage;
-			else if (hasCachedLicense && !IsLicensed)
+			else if (status == ConnectionStatus.LicenseStatus.ServerValidationFailed || hasCachedLicense && !IsLicensed)
 				reason = state.ViolationMessage;
 			else if (IsLicensed)
 			{
