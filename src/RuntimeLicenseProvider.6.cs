@@ -18,6 +18,8 @@ namespace Licensing
 
 		private static bool isDriveChecked;
 
+		private static SynchronizationContext hostContext;
+
 		//---------------------------------------------------------------------------------------------
 		internal static string BuildMachineCode(bool useId1, bool useId2, bool useId3, bool useId4, bool useBaseId, bool useId5, bool checkSignature)
 		{
@@ -74,10 +76,11 @@ namespace Licensing
 		//---------------------------------------------------------------------------------------------
 		internal static void ShowMessage(string text)
 		{
-			// A box asked for on a timer thread is shown on the thread that owns the host's window.
-			Form owner = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
-			if (owner != null && owner.InvokeRequired)
-				owner.Invoke(new Action(() => MessageBox.Show(text)));
+			// A box asked for on another thread, such as a timer's, is shown on the host's UI thread
+			// through the context that was current there when it validated.
+			SynchronizationContext context = hostContext;
+			if (context != null && SynchronizationContext.Current != context)
+				context.Send(unused => MessageBox.Show(text), null);
 			else
 				MessageBox.Show(text);
 		}
@@ -103,6 +106,8 @@ namespace Licensing
 		//---------------------------------------------------------------------------------------------
 		internal License ValidateLicense(LicenseContext context, Type type, object instance, bool allowExceptions, bool option1, bool option2, bool option3, string text1, string text2, object data, bool option4, bool option5, bool option6)
 		{
+			if (SynchronizationContext.Current != null)
+				hostContext = SynchronizationContext.Current;
 			string productKey = BuildProductKey(true);
 			string machineKey = GetMachineKey();
 			LicenseState state = CurrentState;

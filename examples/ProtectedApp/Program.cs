@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Threading;
 using System.Windows.Forms;
 using Licensing;
 
@@ -31,6 +32,7 @@ namespace ProtectedApp
 		{
 			try
 			{
+				SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 				RuntimeLicenseProvider.EnsureInitialized();
 				Application.Run(new MainForm());
 				return 0;

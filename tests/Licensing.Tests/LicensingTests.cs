@@ -269,6 +269,42 @@ namespace Licensing.Tests
 			}
 		}
 
+		private class RecordingContext : SynchronizationContext
+		{
+			internal int Sent;
+
+			public override void Send(SendOrPostCallback callback, object state)
+			{
+				Sent++;
+			}
+		}
+
+		[Fact]
+		public void ExpiryBox_AskedForOnATimerThread_IsSentToTheHostsContext()
+		{
+			ClearStores();
+			SynchronizationContext previous = SynchronizationContext.Current;
+			RecordingContext host = new RecordingContext();
+			SynchronizationContext.SetSynchronizationContext(host);
+			try
+			{
+				// The host validates on its own thread; a stored refusal keeps the trial from starting here.
+				LicenseService.GetInstance().SetStatus(LicenseStatus.ServerValidationFailed);
+				new RuntimeLicenseProvider().GetLicense(LicenseManager.CurrentContext, typeof(ProtectedComponent), null, false);
+				LicenseState settings = QuietSettings();
+				settings.ShowExpiryMessage = true;
+				Thread timer = new Thread(() => EvaluateTrial(settings, 1, 0));
+				timer.Start();
+				timer.Join();
+				Assert.Equal(1, host.Sent);
+			}
+			finally
+			{
+				SynchronizationContext.SetSynchronizationContext(previous);
+				ClearStores();
+			}
+		}
+
 		[Fact]
 		public void Heartbeats_RefusedByTheServer_FailAfterTheTimeout()
 		{
