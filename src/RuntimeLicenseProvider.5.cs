@@ -457,8 +457,9 @@ namespace Licensing
 				try
 				{
 					Monitor.Enter(sessionsLock = Sessions, ref lockTaken);
-					// SendHeartbeat, including its network call, runs while the lock is held.
-					foreach (KeyValuePair<string, RemoteLicenseSession> entry in Sessions)
+					// SendHeartbeat, including its network call, runs while the lock is held. It may
+					// remove its own session, so a copy is walked.
+					foreach (KeyValuePair<string, RemoteLicenseSession> entry in new List<KeyValuePair<string, RemoteLicenseSession>>(Sessions))
 					{
 						entry.Value.SendHeartbeat(state);
 					}

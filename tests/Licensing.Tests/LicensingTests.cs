@@ -337,6 +337,10 @@ namespace Licensing.Tests
 					Assert.Equal("ServerValidationFailed", StoredStatus(product));
 					Assert.Equal(2, changes);
 					Assert.Equal(0, RuntimeLicenseProvider.RemoteLicenseSession.GetSessionCount());
+					// Notifying every session removes the one that times out while they are walked.
+					RuntimeLicenseProvider.RemoteLicenseSession.AddSession(session.SessionToken, session);
+					RuntimeLicenseProvider.RemoteLicenseSession.NotifyAllSessions(null);
+					Assert.Equal(0, RuntimeLicenseProvider.RemoteLicenseSession.GetSessionCount());
 				}
 				finally
 				{
