@@ -6,7 +6,7 @@ namespace Runtime.Metadata
 	{
 		//---------------------------------------------------------------------------------------------
 		// The token is a TypeDef token of this module; the callers' tokens need at least 28 type rows,
-		// which the closure classes of RuntimeLicenseProvider.6.cs complete.
+		// which the closure classes of RuntimeLicenseProvider.Validation.cs complete.
 		internal static RuntimeTypeHandle GetTypeHandle(int token)
 		{
 			return typeof(MetadataResolver).Module.ResolveType(token).TypeHandle;
